@@ -159,9 +159,9 @@ namespace Plugins.BluebeamRevu
         {
             var documentInfo = new DocumentInfo();
 
-            documentInfo.Name = doc.Name;
-            documentInfo.Uri = doc.FullPath + doc.Name;
-            documentInfo.Type = "Document";
+            documentInfo.DocumentName = doc.Name;
+            documentInfo.FullPath = doc.FullPath + doc.Name;
+            documentInfo.DocumentType = "Document";
             return documentInfo;
         }
 

@@ -1,0 +1,77 @@
+// Stand-in for the host program: loads the plug-ins beside it, creates each [Plugin] class with the
+// host services its constructor asks for, and asks the registered document retrievers about one
+// application window described on the command line.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Finkit.ManicTime.Shared.Plugins;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+
+namespace Host
+{
+    public class ServiceRegistry : IServiceRegistry
+    {
+        public List<object> Instances { get; } = new List<object>();
+
+        public void RegisterInstance<T>(T instance)
+        {
+            Instances.Add(instance);
+        }
+    }
+
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            if (args.Length < 3 || !int.TryParse(args[2], out var processId))
+            {
+                Console.Error.WriteLine("usage: Host.exe <executable path> <window title> <process id>");
+                return 2;
+            }
+
+            var registry = new ServiceRegistry();
+            var services = new Dictionary<Type, object> { [typeof(IServiceRegistry)] = registry };
+            foreach (var file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.dll"))
+                CreatePlugins(Assembly.LoadFrom(file), services);
+
+            var application = new ApplicationInfo
+            {
+                ExecutableName = args[0],
+                ProcessName = Path.GetFileNameWithoutExtension(args[0].Replace('\\', '/')),
+                WindowTitle = args[1],
+                ProcessId = processId
+            };
+            var answered = false;
+            foreach (var retriever in registry.Instances.OfType<IDocumentRetreiver>())
+            {
+                try
+                {
+                    var document = retriever.GetDocument(application);
+                    if (document == null)
+                        continue;
+                    Console.WriteLine($"{retriever.GetType().Name}: {document.DocumentName} ({document.DocumentType}) {document.FullPath}");
+                    answered = true;
+                }
+                catch (Exception exception)
+                {
+                    Console.WriteLine($"{retriever.GetType().Name} failed: {exception.GetType().Name}: {exception.Message}");
+                }
+            }
+
+            if (!answered)
+                Console.WriteLine("No document.");
+            return 0;
+        }
+
+        public static void CreatePlugins(Assembly assembly, IDictionary<Type, object> services)
+        {
+            foreach (var type in assembly.GetTypes().Where(t => t.IsDefined(typeof(PluginAttribute), false)))
+            {
+                var constructor = type.GetConstructors().Single();
+                constructor.Invoke(constructor.GetParameters().Select(p => services[p.ParameterType]).ToArray());
+            }
+        }
+    }
+}
