@@ -21,17 +21,6 @@ namespace Tests
             return registry.Instances.OfType<IDocumentRetreiver>().Single();
         }
 
-        private static ApplicationInfo Application(string executable, string title, int processId = 0)
-        {
-            return new ApplicationInfo
-            {
-                ExecutableName = executable,
-                ProcessName = Path.GetFileNameWithoutExtension(executable.Replace('\\', '/')),
-                WindowTitle = title,
-                ProcessId = processId
-            };
-        }
-
         private static string RevuCacheFolder(int processId)
         {
             return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Bluebeam Software", "Revu_BB_" + processId);
@@ -71,7 +60,7 @@ namespace Tests
                     ("site.pdf", @"C:\Site\", new DateTime(2025, 1, 1)));
 
                 var document = Register(typeof(Plugins.BluebeamRevu.PluginRegistrator))
-                    .GetDocument(Application(RevuExe, "*plan.pdf - Bluebeam Revu x64", processId));
+                    .GetDocument(Program.Describe(RevuExe, "*plan.pdf - Bluebeam Revu x64", processId));
 
                 Assert.Equal("plan.pdf", document.DocumentName);
                 Assert.Equal(@"C:\Drawings\plan.pdf", document.FullPath);
@@ -93,10 +82,10 @@ namespace Tests
                 File.WriteAllBytes(Path.Combine(RevuCacheFolder(unreadable), "FileModel.bin"), new byte[] { 1, 2, 3 });
                 var retriever = Register(typeof(Plugins.BluebeamRevu.PluginRegistrator));
 
-                Assert.Null(retriever.GetDocument(Application(RevuExe, "plan.pdf - Editor", processId)));
-                Assert.Null(retriever.GetDocument(Application(@"C:\Tools\Editor.exe", "plan.pdf - Bluebeam Revu x64", processId)));
-                Assert.Null(retriever.GetDocument(Application(RevuExe, "plan.pdf - Bluebeam Revu x64", unreadable)));
-                Assert.Null(retriever.GetDocument(Application(RevuExe, "plan.pdf - Bluebeam Revu x64", 917004)));
+                Assert.Null(retriever.GetDocument(Program.Describe(RevuExe, "plan.pdf - Editor", processId)));
+                Assert.Null(retriever.GetDocument(Program.Describe(@"C:\Tools\Editor.exe", "plan.pdf - Bluebeam Revu x64", processId)));
+                Assert.Null(retriever.GetDocument(Program.Describe(RevuExe, "plan.pdf - Bluebeam Revu x64", unreadable)));
+                Assert.Null(retriever.GetDocument(Program.Describe(RevuExe, "plan.pdf - Bluebeam Revu x64", 917004)));
             }
             finally
             {
@@ -113,9 +102,9 @@ namespace Tests
         {
             var retriever = Register(pluginType);
 
-            Assert.Null(retriever.GetDocument(Application(otherExecutable, "Drawing1")));
+            Assert.Null(retriever.GetDocument(Program.Describe(otherExecutable, "Drawing1", 1)));
             // no COM here: reading the active document of the accepted process fails as it does with the application not running
-            Assert.ThrowsAny<Exception>(() => retriever.GetDocument(Application(ownExecutable, "Drawing1")));
+            Assert.ThrowsAny<Exception>(() => retriever.GetDocument(Program.Describe(ownExecutable, "Drawing1", 1)));
         }
     }
 }

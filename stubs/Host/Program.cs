@@ -36,13 +36,7 @@ namespace Host
             foreach (var file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.dll"))
                 CreatePlugins(Assembly.LoadFrom(file), services);
 
-            var application = new ApplicationInfo
-            {
-                ExecutableName = args[0],
-                ProcessName = Path.GetFileNameWithoutExtension(args[0].Replace('\\', '/')),
-                WindowTitle = args[1],
-                ProcessId = processId
-            };
+            var application = Describe(args[0], args[1], processId);
             var answered = false;
             foreach (var retriever in registry.Instances.OfType<IDocumentRetreiver>())
             {
@@ -63,6 +57,17 @@ namespace Host
             if (!answered)
                 Console.WriteLine("No document.");
             return 0;
+        }
+
+        public static ApplicationInfo Describe(string executable, string windowTitle, int processId)
+        {
+            return new ApplicationInfo
+            {
+                ExecutableName = executable,
+                ProcessName = Path.GetFileNameWithoutExtension(executable.Replace('\\', '/')),
+                WindowTitle = windowTitle,
+                ProcessId = processId
+            };
         }
 
         public static void CreatePlugins(Assembly assembly, IDictionary<Type, object> services)
