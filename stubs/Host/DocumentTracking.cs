@@ -1,5 +1,5 @@
 // Stand-in for the host's document tracking types: what it knows of an application window,
-// the document a retriever answers for it, and the retriever's base class.
+// the document a retriever answers for it, its cache, and the retriever's base class.
 using System;
 
 namespace ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking
@@ -32,6 +32,30 @@ namespace ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking
         ClearOnWindowTitleChange,
         Always,
         Secure
+    }
+
+    // What the host remembers of the document it answered for one application window.
+    public class DocumentCache
+    {
+        private readonly ApplicationInfo application;
+        private readonly DocumentCacheOption option;
+
+        public DocumentCache(ApplicationInfo application, DocumentInfo documentInfo, DocumentCacheOption option)
+        {
+            this.application = application;
+            this.option = option;
+            DocumentInfo = documentInfo;
+        }
+
+        public DocumentInfo DocumentInfo { get; }
+
+        public bool IsSecure => option == DocumentCacheOption.Secure;
+
+        // The same process and window title.
+        public bool EqualsIgnoringCsharpFileName(ApplicationInfo other)
+        {
+            return application.ProcessId == other.ProcessId && application.ExecutableName == other.ExecutableName && application.WindowTitle == other.WindowTitle;
+        }
     }
 
     public static class StringExtensions

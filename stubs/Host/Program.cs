@@ -1,12 +1,16 @@
 // Stand-in for the host program: loads the plug-ins beside it, creates each [Plugin] class with the
 // host services its constructor asks for, and asks the registered document retrievers about one
-// application window described on the command line.
+// application window described on the command line, with the host's settings as key=value
+// (DataFolder=… sets the data folder).
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Plugins;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 
 namespace Host
@@ -27,12 +31,18 @@ namespace Host
         {
             if (args.Length < 3 || !int.TryParse(args[2], out var processId))
             {
-                Console.Error.WriteLine("usage: Host.exe <executable path> <window title> <process id>");
+                Console.Error.WriteLine("usage: Host.exe <executable path> <window title> <process id> [DataFolder=<folder>] [<setting>=<value> ...]");
                 return 2;
             }
 
+            var settings = args.Skip(3).Select(a => a.Split(new[] { '=' }, 2)).ToDictionary(p => p[0], p => p.Length > 1 ? p[1] : "");
             var registry = new ServiceRegistry();
-            var services = new Dictionary<Type, object> { [typeof(IServiceRegistry)] = registry };
+            var services = new Dictionary<Type, object>
+            {
+                [typeof(IServiceRegistry)] = registry,
+                [typeof(GlobalAppSettings)] = new GlobalAppSettings(settings.GetValueOrDefault("DataFolder") ?? Environment.CurrentDirectory, settings),
+                [typeof(PluginContext)] = new PluginContext()
+            };
             foreach (var file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.dll"))
                 CreatePlugins(Assembly.LoadFrom(file), services);
 

@@ -1,4 +1,4 @@
-// Stand-in for the host's shared helpers: its read-only dictionary, collection extensions and debug log.
+// Stand-in for the host's shared helpers: its read-only dictionary, collection extensions, LRU cache and logs.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -29,6 +29,66 @@ namespace Finkit.ManicTime.Shared
         public static bool ContainsNoCase(this IEnumerable<string> source, string value)
         {
             return source.Contains(value, StringComparer.OrdinalIgnoreCase);
+        }
+    }
+
+    public static class Logger
+    {
+        public static void Info(string message, params object[] args)
+        {
+            Console.Error.WriteLine(string.Format(message, args));
+        }
+
+        public static void Exception(Exception exception)
+        {
+            Console.Error.WriteLine("Exception: " + exception);
+        }
+    }
+
+    // Holds at most `capacity` values, dropping the least recently used; a value older than `maxAge` is gone.
+    public class LruCache<TKey, TValue>
+    {
+        private readonly int capacity;
+        private readonly TimeSpan maxAge;
+        private readonly Dictionary<TKey, LinkedListNode<(TKey Key, TValue Value, DateTime Added)>> nodes = new Dictionary<TKey, LinkedListNode<(TKey Key, TValue Value, DateTime Added)>>();
+        private readonly LinkedList<(TKey Key, TValue Value, DateTime Added)> recentFirst = new LinkedList<(TKey Key, TValue Value, DateTime Added)>();
+
+        public LruCache(int capacity, TimeSpan maxAge)
+        {
+            this.capacity = capacity;
+            this.maxAge = maxAge;
+        }
+
+        public TValue Get(TKey key)
+        {
+            lock (nodes)
+            {
+                if (!nodes.TryGetValue(key, out var node))
+                    return default(TValue);
+                recentFirst.Remove(node);
+                if (node.Value.Added.Add(maxAge) < DateTime.UtcNow)
+                {
+                    nodes.Remove(key);
+                    return default(TValue);
+                }
+                recentFirst.AddFirst(node);
+                return node.Value.Value;
+            }
+        }
+
+        public void Set(TKey key, TValue value)
+        {
+            lock (nodes)
+            {
+                if (nodes.TryGetValue(key, out var old))
+                    recentFirst.Remove(old);
+                nodes[key] = recentFirst.AddFirst((key, value, DateTime.UtcNow));
+                if (nodes.Count > capacity)
+                {
+                    nodes.Remove(recentFirst.Last.Value.Key);
+                    recentFirst.RemoveLast();
+                }
+            }
         }
     }
 }
