@@ -10,7 +10,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
 	{
 		public static IEnumerable<CalendarItemType> GetCalendarItems(string username, string password, DateTime from, DateTime to)
 		{
-			Uri hostUri = new Uri("https://outlook.office365.com/ews/exchange.asmx");
+			Uri hostUri = new Uri(Environment.GetEnvironmentVariable("EXCHANGE_EWS_URL") ?? "https://outlook.office365.com/ews/exchange.asmx");
 			BasicHttpBinding basicHttpBinding = new BasicHttpBinding();
 			basicHttpBinding.Security.Mode = BasicHttpSecurityMode.Transport;
 			basicHttpBinding.Security.Transport.ClientCredentialType = HttpClientCredentialType.Basic;

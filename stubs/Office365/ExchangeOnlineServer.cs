@@ -1,0 +1,196 @@
+// Stand-in for Exchange Online (the online service of the Exchange calendar part), on 127.0.0.1 over
+// HTTPS: the EWS FindItem operation on the calendar folder, answered from a data file whose lines are
+//   user <name> <password>
+//   item <user> <start> <end> <subject>      (times in ISO 8601, UTC when no offset is given)
+// with Basic credentials checked against that file. Mono's HttpListener reads its certificate from
+// ~/.config/.mono/httplistener/<port>.cer and .pvk; the server makes a self-signed one with openssl
+// when there is none.
+// Start: mono Office365.exe <data file> <port>
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Xml;
+using System.Xml.Linq;
+
+namespace Office365
+{
+    public class ExchangeOnlineServer : IDisposable
+    {
+        private static readonly XNamespace Soap = "http://schemas.xmlsoap.org/soap/envelope/";
+        private static readonly XNamespace Messages = "http://schemas.microsoft.com/exchange/services/2006/messages";
+        private static readonly XNamespace Types = "http://schemas.microsoft.com/exchange/services/2006/types";
+
+        private readonly HttpListener listener = new HttpListener();
+        private readonly Dictionary<string, string> passwords = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        private readonly List<(string User, DateTime Start, DateTime End, string Subject)> items = new List<(string, DateTime, DateTime, string)>();
+
+        public ExchangeOnlineServer(string dataFile, int port)
+        {
+            foreach (var line in File.ReadAllLines(dataFile))
+            {
+                var fields = line.Split(new[] { ' ' }, 5, StringSplitOptions.RemoveEmptyEntries);
+                if (fields.Length == 3 && fields[0] == "user")
+                    passwords[fields[1]] = fields[2];
+                else if (fields.Length == 5 && fields[0] == "item")
+                    items.Add((fields[1], ParseTime(fields[2]), ParseTime(fields[3]), fields[4]));
+            }
+
+            EnsureCertificate(port);
+            listener.Prefixes.Add($"https://127.0.0.1:{port}/");
+            listener.Start();
+            Task.Run(() => Serve());
+        }
+
+        public static void Main(string[] args)
+        {
+            using (new ExchangeOnlineServer(args[0], int.Parse(args[1])))
+            {
+                Console.WriteLine($"EWS at https://127.0.0.1:{args[1]}/ews/exchange.asmx");
+                Thread.Sleep(Timeout.Infinite);
+            }
+        }
+
+        public void Dispose()
+        {
+            listener.Close();
+        }
+
+        private static DateTime ParseTime(string text)
+        {
+            return DateTime.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal);
+        }
+
+        private void Serve()
+        {
+            while (true)
+            {
+                HttpListenerContext context;
+                try
+                {
+                    context = listener.GetContext();
+                }
+                catch (Exception)
+                {
+                    return;
+                }
+                Task.Run(() => Answer(context));
+            }
+        }
+
+        private void Answer(HttpListenerContext context)
+        {
+            using (var response = context.Response)
+            {
+                if (!context.Request.Url.AbsolutePath.Equals("/ews/exchange.asmx", StringComparison.OrdinalIgnoreCase))
+                {
+                    response.StatusCode = 404;
+                    return;
+                }
+
+                var user = Authenticate(context.Request.Headers["Authorization"]);
+                if (user == null)
+                {
+                    response.StatusCode = 401;
+                    response.AddHeader("WWW-Authenticate", "Basic realm=\"127.0.0.1\"");
+                    return;
+                }
+
+                string request;
+                using (var reader = new StreamReader(context.Request.InputStream))
+                    request = reader.ReadToEnd();
+                var body = Encoding.UTF8.GetBytes(FindItem(user, request).ToString());
+                response.ContentType = "text/xml; charset=utf-8";
+                response.ContentLength64 = body.Length;
+                response.OutputStream.Write(body, 0, body.Length);
+            }
+        }
+
+        private string Authenticate(string authorization)
+        {
+            if (authorization == null || !authorization.StartsWith("Basic ", StringComparison.OrdinalIgnoreCase))
+                return null;
+            var credentials = Encoding.UTF8.GetString(Convert.FromBase64String(authorization.Substring(6).Trim())).Split(new[] { ':' }, 2);
+            return credentials.Length == 2 && passwords.TryGetValue(credentials[0], out var password) && password == credentials[1] ? credentials[0] : null;
+        }
+
+        private XDocument FindItem(string user, string request)
+        {
+            XElement findItem;
+            try
+            {
+                findItem = XDocument.Parse(request).Descendants(Messages + "FindItem").FirstOrDefault();
+            }
+            catch (XmlException)
+            {
+                findItem = null;
+            }
+            var view = findItem?.Element(Messages + "CalendarView");
+            var folder = findItem?.Element(Messages + "ParentFolderIds")?.Element(Types + "DistinguishedFolderId");
+            if (view == null || (string)folder?.Attribute("Id") != "calendar")
+                return Response("Error", "ErrorInvalidRequest", "Only FindItem with a CalendarView of the calendar folder is answered.", null);
+
+            var start = XmlConvert.ToDateTime((string)view.Attribute("StartDate"), XmlDateTimeSerializationMode.Utc);
+            var end = XmlConvert.ToDateTime((string)view.Attribute("EndDate"), XmlDateTimeSerializationMode.Utc);
+            if (end < start)
+                return Response("Error", "ErrorCalendarEndDateIsEarlierThanStartDate", "EndDate is earlier than StartDate.", null);
+
+            var inRange = items.Where(i => string.Equals(i.User, user, StringComparison.OrdinalIgnoreCase) && i.Start < end && i.End > start).OrderBy(i => i.Start).ToArray();
+            var returned = inRange.Take((int?)view.Attribute("MaxEntriesReturned") ?? int.MaxValue).ToArray();
+            return Response("Success", "NoError", null, new XElement(Messages + "RootFolder",
+                new XAttribute("TotalItemsInView", inRange.Length),
+                new XAttribute("IncludesLastItemInRange", returned.Length == inRange.Length ? "true" : "false"),
+                new XElement(Types + "Items", returned.Select(i => new XElement(Types + "CalendarItem",
+                    new XElement(Types + "Subject", i.Subject),
+                    new XElement(Types + "Start", XmlConvert.ToString(i.Start, XmlDateTimeSerializationMode.Utc)),
+                    new XElement(Types + "End", XmlConvert.ToString(i.End, XmlDateTimeSerializationMode.Utc)))))));
+        }
+
+        private static XDocument Response(string responseClass, string responseCode, string messageText, XElement rootFolder)
+        {
+            return new XDocument(new XElement(Soap + "Envelope", new XAttribute(XNamespace.Xmlns + "s", Soap),
+                new XElement(Soap + "Body",
+                    new XElement(Messages + "FindItemResponse",
+                        new XAttribute(XNamespace.Xmlns + "m", Messages),
+                        new XAttribute(XNamespace.Xmlns + "t", Types),
+                        new XElement(Messages + "ResponseMessages",
+                            new XElement(Messages + "FindItemResponseMessage", new XAttribute("ResponseClass", responseClass),
+                                messageText == null ? null : new XElement(Messages + "MessageText", messageText),
+                                new XElement(Messages + "ResponseCode", responseCode),
+                                rootFolder))))));
+        }
+
+        private static void EnsureCertificate(int port)
+        {
+            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "httplistener");
+            var certificate = Path.Combine(folder, port + ".cer");
+            if (File.Exists(certificate))
+                return;
+            Directory.CreateDirectory(folder);
+            var keyPem = Path.Combine(folder, port + ".key.pem");
+            var certificatePem = Path.Combine(folder, port + ".cert.pem");
+            OpenSsl($"req -x509 -newkey rsa:2048 -nodes -keyout \"{keyPem}\" -out \"{certificatePem}\" -days 3650 -subj /CN=127.0.0.1 -addext subjectAltName=IP:127.0.0.1");
+            OpenSsl($"rsa -in \"{keyPem}\" -outform PVK -pvk-none -out \"{Path.Combine(folder, port + ".pvk")}\"");
+            OpenSsl($"x509 -in \"{certificatePem}\" -outform DER -out \"{certificate}\"");
+            File.Delete(keyPem);
+            File.Delete(certificatePem);
+        }
+
+        private static void OpenSsl(string arguments)
+        {
+            using (var process = Process.Start(new ProcessStartInfo("openssl", arguments) { UseShellExecute = false, RedirectStandardError = true }))
+            {
+                var errors = process.StandardError.ReadToEnd();
+                process.WaitForExit();
+                if (process.ExitCode != 0)
+                    throw new InvalidOperationException("openssl " + arguments + ": " + errors);
+            }
+        }
+    }
+}
