@@ -4,8 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using Finkit.ManicTime.Shared.AppSettings;
-using Finkit.ManicTime.Shared.Plugins;
-using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using Host;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using OpenMcdf;
@@ -23,12 +21,7 @@ namespace Tests
         private static IDocumentRetreiver Register(GlobalAppSettings settings)
         {
             var registry = new ServiceRegistry();
-            Program.CreatePlugins(typeof(PluginRegistrator).Assembly, new Dictionary<Type, object>
-            {
-                [typeof(IServiceRegistry)] = registry,
-                [typeof(GlobalAppSettings)] = settings,
-                [typeof(PluginContext)] = new PluginContext()
-            });
+            Program.CreatePlugins(typeof(PluginRegistrator).Assembly, Program.Services(registry, settings));
             return registry.Instances.OfType<IDocumentRetreiver>().Single();
         }
 

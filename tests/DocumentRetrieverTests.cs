@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
-using Finkit.ManicTime.Shared.Plugins;
 using Host;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using Xunit;
@@ -17,7 +16,7 @@ namespace Tests
         private static IDocumentRetreiver Register(Type pluginType)
         {
             var registry = new ServiceRegistry();
-            Program.CreatePlugins(pluginType.Assembly, new Dictionary<Type, object> { [typeof(IServiceRegistry)] = registry });
+            Program.CreatePlugins(pluginType.Assembly, Program.Services(registry, null));
             return registry.Instances.OfType<IDocumentRetreiver>().Single();
         }
 

@@ -1,14 +1,14 @@
-using Oblatix.ManicTime.Client.Views;
-using Oblatix.ManicTime.Common.Core;
-using Oblatix.ManicTime.Common.Localization;
-using Oblatix.ManicTime.Plugins;
-using Oblatix.ManicTime.Plugins.Activities;
-using Oblatix.ManicTime.Plugins.Groups;
-using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.DayStartShift;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Client.Views;
+using Finkit.ManicTime.Common.Core;
+using Finkit.ManicTime.Common.Localization;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShift;
+using Finkit.ManicTime.Shared.Helpers;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -119,7 +119,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
             Title = Translation.Current["AddOutlookCalendarSourceTimeline"];
 
             UpdateInterval = "60";
-            HelpTopic = Oblatix.ManicTime.Common.WebTopics.HelpAddOutlookTimeline;
+            HelpTopic = Finkit.ManicTime.Common.WebTopics.HelpAddOutlookTimeline;
 
             UseCategories = true;
         }

@@ -94,6 +94,19 @@ namespace Finkit.ManicTime.Shared.AppSettings
     }
 }
 
+namespace Finkit.ManicTime.Shared.DayStartShift
+{
+    public static class DayStartShiftExtensions
+    {
+        // The setting DayStartShift, e.g. 04:00 when a day starts at four in the morning.
+        public static TimeSpan GetDayStartShiftAsTimeSpan(this AppSettings.IGlobalAppSettingsSnapshot settings)
+        {
+            var shift = settings.Get<string>("DayStartShift");
+            return shift == null ? TimeSpan.Zero : TimeSpan.Parse(shift, CultureInfo.InvariantCulture);
+        }
+    }
+}
+
 namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
 {
     public class PluginContext

@@ -15,7 +15,7 @@ namespace Finkit.ManicTime.Common.Win32.COM
         public static object GetActiveObject(string progId)
         {
             var type = AppDomain.CurrentDomain.GetAssemblies()
-                .SelectMany(assembly => assembly.GetTypes())
+                .SelectMany(Host.Program.LoadableTypes)
                 .FirstOrDefault(t => t.GetCustomAttribute<ProgIdAttribute>()?.Value == progId);
             if (type == null)
                 throw new COMException("Operation unavailable", OperationUnavailable);

@@ -11,6 +11,7 @@ using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using Finkit.ManicTime.Plugins.Timelines;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 
 namespace Host
@@ -22,6 +23,32 @@ namespace Host
         public void RegisterInstance<T>(T instance)
         {
             Instances.Add(instance);
+        }
+    }
+
+    public class TimelineFactory : ITimelineFactory
+    {
+        private readonly ServiceRegistry registry;
+
+        public TimelineFactory(ServiceRegistry registry)
+        {
+            this.registry = registry;
+        }
+
+        public Timeline Create(string timelineTypeName, string sourceTypeName)
+        {
+            var timelineType = registry.Instances.OfType<TimelineType>().Single(t => t.Name == timelineTypeName);
+            var timeline = (Timeline)Activator.CreateInstance(timelineType.TimelineClass);
+            timeline.SourceTypeName = sourceTypeName;
+            return timeline;
+        }
+    }
+
+    public class TimelineEntityFactory : ITimelineEntityFactory
+    {
+        public T Create<T>(Timeline timeline) where T : TimelineEntity, new()
+        {
+            return new T { Timeline = timeline };
         }
     }
 
@@ -37,12 +64,7 @@ namespace Host
 
             var settings = args.Skip(3).Select(a => a.Split(new[] { '=' }, 2)).ToDictionary(p => p[0], p => p.Length > 1 ? p[1] : "");
             var registry = new ServiceRegistry();
-            var services = new Dictionary<Type, object>
-            {
-                [typeof(IServiceRegistry)] = registry,
-                [typeof(GlobalAppSettings)] = new GlobalAppSettings(settings.GetValueOrDefault("DataFolder") ?? Environment.CurrentDirectory, settings),
-                [typeof(PluginContext)] = new PluginContext()
-            };
+            var services = Services(registry, new GlobalAppSettings(settings.GetValueOrDefault("DataFolder") ?? Environment.CurrentDirectory, settings));
             foreach (var file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.dll"))
                 CreatePlugins(Assembly.LoadFrom(file), services);
 
@@ -80,12 +102,41 @@ namespace Host
             };
         }
 
+        public static Dictionary<Type, object> Services(ServiceRegistry registry, GlobalAppSettings settings)
+        {
+            return new Dictionary<Type, object>
+            {
+                [typeof(IServiceRegistry)] = registry,
+                [typeof(GlobalAppSettings)] = settings,
+                [typeof(PluginContext)] = new PluginContext(),
+                [typeof(ITimelineFactory)] = new TimelineFactory(registry),
+                [typeof(ITimelineEntityFactory)] = new TimelineEntityFactory()
+            };
+        }
+
         public static void CreatePlugins(Assembly assembly, IDictionary<Type, object> services)
         {
-            foreach (var type in assembly.GetTypes().Where(t => t.IsDefined(typeof(PluginAttribute), false)))
+            foreach (var type in LoadableTypes(assembly).Where(t => t.IsDefined(typeof(PluginAttribute), false)))
+                Create(type, services);
+        }
+
+        // Creates a plug-in's class, as the host does, with the services its constructor asks for.
+        public static object Create(Type type, IDictionary<Type, object> services)
+        {
+            var constructor = type.GetConstructors().Single();
+            return constructor.Invoke(constructor.GetParameters().Select(p => services[p.ParameterType]).ToArray());
+        }
+
+        // The types of an assembly that load here: those built on WPF do not under Mono.
+        public static IEnumerable<Type> LoadableTypes(Assembly assembly)
+        {
+            try
             {
-                var constructor = type.GetConstructors().Single();
-                constructor.Invoke(constructor.GetParameters().Select(p => services[p.ParameterType]).ToArray());
+                return assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException exception)
+            {
+                return exception.Types.Where(t => t != null);
             }
         }
     }

@@ -95,6 +95,23 @@ namespace Finkit.ManicTime.Shared
 
 namespace Finkit.ManicTime.Shared.Helpers
 {
+    public static class ColorHelper
+    {
+        public static int RgbValuesToColor(byte red, byte green, byte blue)
+        {
+            return (red << 16) | (green << 8) | blue;
+        }
+    }
+
+    public static class EnumerableHelper
+    {
+        public static void Each<T>(IEnumerable<T> source, Action<T> action)
+        {
+            foreach (var item in source)
+                action(item);
+        }
+    }
+
     public static class RtDebug
     {
         public static void WriteLine(string message)

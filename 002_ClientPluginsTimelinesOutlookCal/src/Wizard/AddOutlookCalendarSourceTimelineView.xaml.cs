@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
+{
+    public partial class AddOutlookCalendarSourceTimelineView : UserControl
+    {
+        public AddOutlookCalendarSourceTimelineView()
+        {
+            InitializeComponent();
+        }
+    }
+}
