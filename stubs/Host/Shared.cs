@@ -36,12 +36,12 @@ namespace Finkit.ManicTime.Shared
     {
         public static void Info(string message, params object[] args)
         {
-            Console.Error.WriteLine(string.Format(message, args));
+            Helpers.RtDebug.WriteLine(string.Format(message, args));
         }
 
         public static void Exception(Exception exception)
         {
-            Console.Error.WriteLine("Exception: " + exception);
+            Helpers.RtDebug.Catch(exception);
         }
     }
 
