@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Plugins;
@@ -50,6 +51,10 @@ namespace Host
         {
             return new T { Timeline = timeline };
         }
+    }
+
+    public class PE : IPE
+    {
     }
 
     public static class Program
@@ -110,7 +115,8 @@ namespace Host
                 [typeof(GlobalAppSettings)] = settings,
                 [typeof(PluginContext)] = new PluginContext(),
                 [typeof(ITimelineFactory)] = new TimelineFactory(registry),
-                [typeof(ITimelineEntityFactory)] = new TimelineEntityFactory()
+                [typeof(ITimelineEntityFactory)] = new TimelineEntityFactory(),
+                [typeof(IPE)] = new PE()
             };
         }
 
@@ -120,11 +126,12 @@ namespace Host
                 Create(type, services);
         }
 
-        // Creates a plug-in's class, as the host does, with the services its constructor asks for.
+        // Creates a plug-in's class, as the host does, with the services its constructor asks for; a
+        // plug-in's own service class is made once, the first time one asks for it.
         public static object Create(Type type, IDictionary<Type, object> services)
         {
             var constructor = type.GetConstructors().Single();
-            return constructor.Invoke(constructor.GetParameters().Select(p => services[p.ParameterType]).ToArray());
+            return constructor.Invoke(constructor.GetParameters().Select(p => services.TryGetValue(p.ParameterType, out var service) ? service : services[p.ParameterType] = Create(p.ParameterType, services)).ToArray());
         }
 
         // The types of an assembly that load here: those built on WPF do not under Mono.

@@ -1,9 +1,10 @@
 // Stand-in for the host's timeline types that the wizard pages use: the wizard page base and its
-// state, timelines and their entities, and the small helpers the pages call.
+// state, timelines and their entities, the view's base and command, and the small helpers the pages call.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Threading.Tasks;
+using System.Windows.Input;
 using Finkit.ManicTime.Plugins.Timelines;
 
 namespace Finkit.ManicTime.Client.Views
@@ -46,6 +47,59 @@ namespace Finkit.ManicTime.Client.Views
             Timelines.Remove(timeline);
             Timelines.Add(timeline);
         }
+    }
+}
+
+namespace Finkit.ManicTime.Client.Main.Views
+{
+    public class ViewControl : System.Windows.Controls.UserControl
+    {
+    }
+}
+
+namespace Finkit.ManicTime.Shared
+{
+    public class DelegateCommand : ICommand
+    {
+        private readonly Action execute;
+        private bool canExecute;
+
+        public DelegateCommand(Action execute)
+        {
+            this.execute = execute;
+        }
+
+        public event EventHandler CanExecuteChanged;
+
+        public bool CanExecute
+        {
+            get => canExecute;
+            set
+            {
+                canExecute = value;
+                CanExecuteChanged?.Invoke(this, EventArgs.Empty);
+            }
+        }
+
+        bool ICommand.CanExecute(object parameter) => CanExecute;
+
+        public void Execute(object parameter) => execute();
+    }
+}
+
+namespace Finkit.ManicTime.Shared.Logging
+{
+    public static class ApplicationLog
+    {
+        public static void WriteError(Exception exception) => Logger.Exception(exception);
+    }
+}
+
+namespace Finkit.ManicTime.Plugins
+{
+    // Handed in by the host to the Exchange calendar page; the page calls nothing on it.
+    public interface IPE
+    {
     }
 }
 
@@ -113,6 +167,7 @@ namespace Finkit.ManicTime.Common
     public static class WebTopics
     {
         public const string HelpAddOutlookTimeline = "HelpAddOutlookTimeline";
+        public const string HelpAddExchangeTimeline = "HelpAddExchangeTimeline";
     }
 }
 

@@ -2,11 +2,14 @@
 // HTTPS: the EWS FindItem operation on the calendar folder, answered from a data file whose lines are
 //   user <name> <password>
 //   item <user> <start> <end> <subject>      (times in ISO 8601, UTC when no offset is given)
-// with Basic credentials checked against that file. Mono's HttpListener reads its certificate from
+//   refresh-token <token> <user>
+// with Basic credentials checked against that file, or a Bearer access token that its sign-in token
+// endpoint (/<tenant>/oauth2/v2.0/token, the refresh-token grant) issued for a refresh token it knows. Mono's HttpListener reads its certificate from
 // ~/.config/.mono/httplistener/<port>.cer and .pvk; the server makes a self-signed one with openssl
 // when there is none.
 // Start: mono Office365.exe <data file> <port>
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
@@ -16,6 +19,7 @@ using System.Net;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Web;
 using System.Xml;
 using System.Xml.Linq;
 
@@ -29,6 +33,8 @@ namespace Office365
 
         private readonly HttpListener listener = new HttpListener();
         private readonly Dictionary<string, string> passwords = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        private readonly ConcurrentDictionary<string, string> refreshTokens = new ConcurrentDictionary<string, string>();
+        private readonly ConcurrentDictionary<string, string> accessTokens = new ConcurrentDictionary<string, string>();
         private readonly List<(string User, DateTime Start, DateTime End, string Subject)> items = new List<(string, DateTime, DateTime, string)>();
 
         public ExchangeOnlineServer(string dataFile, int port)
@@ -38,6 +44,8 @@ namespace Office365
                 var fields = line.Split(new[] { ' ' }, 5, StringSplitOptions.RemoveEmptyEntries);
                 if (fields.Length == 3 && fields[0] == "user")
                     passwords[fields[1]] = fields[2];
+                else if (fields.Length == 3 && fields[0] == "refresh-token")
+                    refreshTokens[fields[1]] = fields[2];
                 else if (fields.Length == 5 && fields[0] == "item")
                     items.Add((fields[1], ParseTime(fields[2]), ParseTime(fields[3]), fields[4]));
             }
@@ -52,7 +60,7 @@ namespace Office365
         {
             using (new ExchangeOnlineServer(args[0], int.Parse(args[1])))
             {
-                Console.WriteLine($"EWS at https://127.0.0.1:{args[1]}/ews/exchange.asmx");
+                Console.WriteLine($"EWS at https://127.0.0.1:{args[1]}/ews/exchange.asmx, sign-in at https://127.0.0.1:{args[1]}/");
                 Thread.Sleep(Timeout.Infinite);
             }
         }
@@ -88,6 +96,12 @@ namespace Office365
         {
             using (var response = context.Response)
             {
+                if (context.Request.Url.AbsolutePath.EndsWith("/oauth2/v2.0/token", StringComparison.OrdinalIgnoreCase))
+                {
+                    Token(context.Request, response);
+                    return;
+                }
+
                 if (!context.Request.Url.AbsolutePath.Equals("/ews/exchange.asmx", StringComparison.OrdinalIgnoreCase))
                 {
                     response.StatusCode = 404;
@@ -112,8 +126,37 @@ namespace Office365
             }
         }
 
+        private void Token(HttpListenerRequest request, HttpListenerResponse response)
+        {
+            string form;
+            using (var reader = new StreamReader(request.InputStream))
+                form = reader.ReadToEnd();
+            var fields = HttpUtility.ParseQueryString(form);
+            string answer;
+            if (fields["grant_type"] == "refresh_token" && fields["refresh_token"] != null && refreshTokens.TryGetValue(fields["refresh_token"], out var user))
+            {
+                var accessToken = Guid.NewGuid().ToString("N");
+                var refreshToken = Guid.NewGuid().ToString("N");
+                accessTokens[accessToken] = user;
+                refreshTokens[refreshToken] = user;
+                answer = $"{{\"token_type\":\"Bearer\",\"expires_in\":3600,\"access_token\":\"{accessToken}\",\"refresh_token\":\"{refreshToken}\"}}";
+            }
+            else
+            {
+                response.StatusCode = 400;
+                answer = "{\"error\":\"invalid_grant\",\"error_description\":\"The refresh token is not known.\"}";
+            }
+
+            var body = Encoding.UTF8.GetBytes(answer);
+            response.ContentType = "application/json";
+            response.ContentLength64 = body.Length;
+            response.OutputStream.Write(body, 0, body.Length);
+        }
+
         private string Authenticate(string authorization)
         {
+            if (authorization != null && authorization.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase))
+                return accessTokens.TryGetValue(authorization.Substring(7).Trim(), out var user) ? user : null;
             if (authorization == null || !authorization.StartsWith("Basic ", StringComparison.OrdinalIgnoreCase))
                 return null;
             var credentials = Encoding.UTF8.GetString(Convert.FromBase64String(authorization.Substring(6).Trim())).Split(new[] { ':' }, 2);

@@ -8,9 +8,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
 {
 	public class ExchangeCalendarService
 	{
+		internal static Uri ServiceAddress => new Uri(Environment.GetEnvironmentVariable("EXCHANGE_EWS_URL") ?? "https://outlook.office365.com/ews/exchange.asmx");
+
 		public static IEnumerable<CalendarItemType> GetCalendarItems(string username, string password, DateTime from, DateTime to)
 		{
-			Uri hostUri = new Uri(Environment.GetEnvironmentVariable("EXCHANGE_EWS_URL") ?? "https://outlook.office365.com/ews/exchange.asmx");
+			Uri hostUri = ServiceAddress;
 			BasicHttpBinding basicHttpBinding = new BasicHttpBinding();
 			basicHttpBinding.Security.Mode = BasicHttpSecurityMode.Transport;
 			basicHttpBinding.Security.Transport.ClientCredentialType = HttpClientCredentialType.Basic;
@@ -32,7 +34,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
 			return GetCalendarItems(serviceClient, calendarView);
 		}
 
-		private static IEnumerable<CalendarItemType> GetCalendarItems(ExchangeServicePortTypeClient serviceClient, CalendarViewType calendarViewType)
+		internal static IEnumerable<CalendarItemType> GetCalendarItems(ExchangeServicePortTypeClient serviceClient, CalendarViewType calendarViewType)
 		{
 			// @formatter:off
 			var findItemRequest = new FindItemType

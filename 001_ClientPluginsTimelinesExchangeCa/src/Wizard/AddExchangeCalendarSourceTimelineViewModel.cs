@@ -6,21 +6,14 @@ using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Common.Core;
 using Finkit.ManicTime.Common.Localization;
-using Finkit.ManicTime.Common.Plugins;
-using Finkit.ManicTime.Common.Servers.Repositories;
-using Finkit.ManicTime.Common.Storage;
-using Finkit.ManicTime.Common.Users.Settings;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
-using Finkit.ManicTime.Plugins.Events;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Shared.Logging;
-
-using Finkit.ManicTime.Shared.SystemTray;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 {
@@ -146,7 +139,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 			base.OnViewLoaded(isReloaded);
 			if (base.State.EditedTimeline != null)
 			{
-				this.Title = ((string.IsNullOrEmpty(base.State.EditedTimeline.DisplayName)) ? Translation.Current["LC_ADD_EXCHANGECALENDAR_TITLE"] : base.State.EditedTimeline.DisplayName);
+				this.Title = ((string.IsNullOrEmpty(base.State.EditedTimeline.DisplayName)) ? Translation.Current["LC_ClientPlugins_Timelines_ExchangeCalendar_ADD_EXCHANGECALENDAR_TITLE"] : base.State.EditedTimeline.DisplayName);
 				this.UpdateInterval = base.State.EditedTimeline.UpdateInterval.TotalSeconds.ToString();
 				ExchangeCalendarTimeline exchangeCalendarTimeline = (ExchangeCalendarTimeline)base.State.EditedTimeline;
 				if (exchangeCalendarTimeline.AccessToken != null)
