@@ -4,9 +4,9 @@
 //   item <user> <start> <end> <subject>      (times in ISO 8601, UTC when no offset is given)
 //   refresh-token <token> <user>
 // with Basic credentials checked against that file, or a Bearer access token that its sign-in token
-// endpoint (/<tenant>/oauth2/v2.0/token, the refresh-token grant) issued for a refresh token it knows. Mono's HttpListener reads its certificate from
-// ~/.config/.mono/httplistener/<port>.cer and .pvk; the server makes a self-signed one with openssl
-// when there is none.
+// endpoint (/<tenant>/oauth2/v2.0/token, the refresh-token grant) issued for a refresh token it knows.
+// Mono's HttpListener reads its certificate from ~/.config/.mono/httplistener/<port>.cer and .pvk;
+// the server makes a self-signed one with openssl when there is none.
 // Start: mono Office365.exe <data file> <port>
 using System;
 using System.Collections.Concurrent;
@@ -116,22 +116,13 @@ namespace Office365
                     return;
                 }
 
-                string request;
-                using (var reader = new StreamReader(context.Request.InputStream))
-                    request = reader.ReadToEnd();
-                var body = Encoding.UTF8.GetBytes(FindItem(user, request).ToString());
-                response.ContentType = "text/xml; charset=utf-8";
-                response.ContentLength64 = body.Length;
-                response.OutputStream.Write(body, 0, body.Length);
+                Write(response, "text/xml; charset=utf-8", FindItem(user, Read(context.Request)).ToString());
             }
         }
 
         private void Token(HttpListenerRequest request, HttpListenerResponse response)
         {
-            string form;
-            using (var reader = new StreamReader(request.InputStream))
-                form = reader.ReadToEnd();
-            var fields = HttpUtility.ParseQueryString(form);
+            var fields = HttpUtility.ParseQueryString(Read(request));
             string answer;
             if (fields["grant_type"] == "refresh_token" && fields["refresh_token"] != null && refreshTokens.TryGetValue(fields["refresh_token"], out var user))
             {
@@ -147,8 +138,19 @@ namespace Office365
                 answer = "{\"error\":\"invalid_grant\",\"error_description\":\"The refresh token is not known.\"}";
             }
 
-            var body = Encoding.UTF8.GetBytes(answer);
-            response.ContentType = "application/json";
+            Write(response, "application/json", answer);
+        }
+
+        private static string Read(HttpListenerRequest request)
+        {
+            using (var reader = new StreamReader(request.InputStream))
+                return reader.ReadToEnd();
+        }
+
+        private static void Write(HttpListenerResponse response, string contentType, string text)
+        {
+            var body = Encoding.UTF8.GetBytes(text);
+            response.ContentType = contentType;
             response.ContentLength64 = body.Length;
             response.OutputStream.Write(body, 0, body.Length);
         }
