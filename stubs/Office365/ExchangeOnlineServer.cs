@@ -96,6 +96,8 @@ namespace Office365
         {
             using (var response = context.Response)
             {
+                // Each answer closes its connection: a kept one is at times shut under the client reusing it.
+                response.KeepAlive = false;
                 if (context.Request.Url.AbsolutePath.EndsWith("/oauth2/v2.0/token", StringComparison.OrdinalIgnoreCase))
                 {
                     Token(context.Request, response);
