@@ -62,6 +62,11 @@ namespace Tests
             Assert.Equal("Work", page.Title);
             Assert.Equal("120", page.UpdateInterval);
             Assert.False(page.UseCategories);
+
+            // Finishing the wizard with an empty interval saves the 60-second default.
+            page.UpdateInterval = "";
+            Assert.True((bool)typeof(AddOutlookCalendarSourceTimelineViewModel).GetMethod("CanMoveToNextPageUnsafe", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(page, null));
+            Assert.Equal(TimeSpan.FromSeconds(60), page.State.Timelines.Single().UpdateInterval);
         }
 
         [Fact]

@@ -232,7 +232,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
         {
             if (string.IsNullOrEmpty(UpdateInterval) || !int.TryParse(UpdateInterval, out _))
             {
-                UpdateInterval = "1";
+                UpdateInterval = "60";
             }
 
             if (CreateTimeline())

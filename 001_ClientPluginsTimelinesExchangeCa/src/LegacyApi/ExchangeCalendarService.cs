@@ -52,7 +52,17 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
 			};
 
 			((DistinguishedFolderIdType)findItemRequest.ParentFolderIds[0]).Id = DistinguishedFolderIdNameType.calendar;			
-			var response = serviceClient.FindItem(new FindItemRequest(null, null, null, null, DateTimePrecisionType.Seconds, null, findItemRequest));
+			FindItemResponse response;
+			try
+			{
+				response = serviceClient.FindItem(new FindItemRequest(null, null, null, null, DateTimePrecisionType.Seconds, null, findItemRequest));
+				serviceClient.Close();
+			}
+			catch
+			{
+				serviceClient.Abort();
+				throw;
+			}
 			// @formatter:on
 
 			if (response.FindItemResponse1.ResponseMessages.Items[0].ResponseClass != ResponseClassType.Success)
