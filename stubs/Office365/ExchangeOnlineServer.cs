@@ -222,11 +222,24 @@ namespace Office365
             Directory.CreateDirectory(folder);
             var keyPem = Path.Combine(folder, port + ".key.pem");
             var certificatePem = Path.Combine(folder, port + ".cert.pem");
-            OpenSsl($"req -x509 -newkey rsa:2048 -nodes -keyout \"{keyPem}\" -out \"{certificatePem}\" -days 3650 -subj /CN=127.0.0.1 -addext subjectAltName=IP:127.0.0.1");
-            OpenSsl($"rsa -in \"{keyPem}\" -outform PVK -pvk-none -out \"{Path.Combine(folder, port + ".pvk")}\"");
+            var key = Path.Combine(folder, port + ".pvk");
+            do
+            {
+                OpenSsl($"req -x509 -newkey rsa:2048 -nodes -keyout \"{keyPem}\" -out \"{certificatePem}\" -days 3650 -subj /CN=127.0.0.1 -addext subjectAltName=IP:127.0.0.1");
+                OpenSsl($"rsa -in \"{keyPem}\" -outform PVK -pvk-none -out \"{key}\"");
+            }
+            while (HasLeadingZero(File.ReadAllBytes(key)));
             OpenSsl($"x509 -in \"{certificatePem}\" -outform DER -out \"{certificate}\"");
             File.Delete(keyPem);
             File.Delete(certificatePem);
+        }
+
+        // Mono's TLS refuses a key of which a number in the .pvk (little-endian, after its 44 bytes of
+        // headers: the modulus, p, q, dp, dq, 1/q and d) has a zero high byte; such a key is made again.
+        private static bool HasLeadingZero(byte[] key)
+        {
+            var end = 44;
+            return new[] { 256, 128, 128, 128, 128, 128, 256 }.Any(size => key[(end += size) - 1] == 0);
         }
 
         private static void OpenSsl(string arguments)
