@@ -79,9 +79,7 @@ namespace Plugins.BluebeamRevu
 
         private string GetDocumentName(string windowTitle)
         {
-            var titleFinal = windowTitle;
-
-            if (string.IsNullOrEmpty(titleFinal))
+            if (string.IsNullOrEmpty(windowTitle))
                 return null;
 
             var originalName = GetDocumentNameOrDefault("^(.*Bluebeam Revu x64\\. Build.*)");
@@ -90,12 +88,12 @@ namespace Plugins.BluebeamRevu
 
             return originalName;
 
-            string GetDocumentNameOrDefault(string longDocName)
+            string GetDocumentNameOrDefault(string pattern)
             {
                 Match match;
                 try
                 {
-                    match = Regex.Match(titleFinal, longDocName);
+                    match = Regex.Match(windowTitle, pattern);
                 }
                 catch (Exception ex)
                 {
@@ -131,10 +129,10 @@ namespace Plugins.BluebeamRevu
             }
 
             _cachedDocuments[processId] = GetFiles(processCacheFile)
-                .Select(file => new { First = file.Name, Second = file })
-                .GroupBy(pair => pair.First)
-                .Select(group => group.OrderByDescending(pair => pair.Second.LastModified).First())
-                .ToReadOnlyDictionary(pair => pair.First, pair => pair.Second);
+                .Select(file => new { Name = file.Name, Entry = file })
+                .GroupBy(pair => pair.Name)
+                .Select(group => group.OrderByDescending(pair => pair.Entry.LastModified).First())
+                .ToReadOnlyDictionary(pair => pair.Name, pair => pair.Entry);
 
             _processCacheTimes[processId] = processCacheFile.LastWriteTimeUtc;
         }
