@@ -41,7 +41,7 @@ namespace Plugins.CustomTitle
 
                     try
                     {
-                        GetRunningApplicationsIfExpired();
+                        UpdateDestinationLists();
                     }
                     catch (Exception exception)
                     {

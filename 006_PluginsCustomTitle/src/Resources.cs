@@ -40,18 +40,18 @@ namespace Plugins.CustomTitle
 
         private (string Title, string App, DateTimeOffset? DocumentTime) FindTitleForWindowHandle(string windowTitle)
         {
-            GetRunningApplicationsIfExpired();
+            UpdateDestinationLists();
             return FindTitleForWindowHandle(windowTitle,
                 _destinationLists.Values.ToArray());
         }
 
-        private (string Title, string App, DateTimeOffset? DocumentTime) FindTitleForWindowHandle(AutomaticDestinationWithTimestamp ad, string windowTitle)
+        private (string Title, string App, DateTimeOffset? DocumentTime) FindTitleForWindowHandle(AutomaticDestinationWithTimestamp destinationList, string windowTitle)
         {
-            GetRunningApplicationsIfExpired(ad);
-            var url = FindTitleForWindowHandle(windowTitle, ad);
-            if (!url.Equals(default((string, string, DateTimeOffset?))))
+            UpdateDestinationLists(destinationList);
+            var recentFile = FindTitleForWindowHandle(windowTitle, destinationList);
+            if (!recentFile.Equals(default((string, string, DateTimeOffset?))))
             {
-                return url;
+                return recentFile;
             }
             return FindTitleForWindowHandle(windowTitle);
         }
@@ -68,7 +68,7 @@ namespace Plugins.CustomTitle
 
         private (string Title, string App, DateTimeOffset? DocumentTime) FindTitleForWindowHandle(string windowTitle, params AutomaticDestinationWithTimestamp[] destinationLists)
         {
-            var applications = destinationLists
+            var newestMatch = destinationLists
                 .SelectMany(l => l.AutomaticDestination.DestListEntries
                     .Select(l1 => new
                     {
@@ -98,14 +98,14 @@ namespace Plugins.CustomTitle
                 .ToArray()
                 .FirstOrDefault(l => ArePathsEqual(l.FileName, windowTitle));
 
-            var title = applications != null ? applications.Path : null;
-            var app = applications != null ? applications.AppId : null;
-            DateTimeOffset? documentTime = applications != null ? applications.LastModified : default(DateTimeOffset?);
+            var title = newestMatch != null ? newestMatch.Path : null;
+            var app = newestMatch != null ? newestMatch.AppId : null;
+            DateTimeOffset? documentTime = newestMatch != null ? newestMatch.LastModified : default(DateTimeOffset?);
 
             return (title, app, documentTime);
         }
 
-        private void GetRunningApplicationsIfExpired(AutomaticDestinationWithTimestamp invalidateIfSame = null)
+        private void UpdateDestinationLists(AutomaticDestinationWithTimestamp invalidateIfSame = null)
         {
             var recentFiles = GetRecentFiles(invalidateIfSame != null ? invalidateIfSame.AutomaticDestination.SourceFile : null);
 
@@ -119,10 +119,10 @@ namespace Plugins.CustomTitle
                 }
             }
 
-            var lostTokens = _destinationLists.Values.Where(IsExpired).Select(i => i.AutomaticDestination.AppId.AppId).ToArray();
-            foreach (var lostToken in lostTokens)
+            var expiredAppIds = _destinationLists.Values.Where(IsExpired).Select(i => i.AutomaticDestination.AppId.AppId).ToArray();
+            foreach (var expiredAppId in expiredAppIds)
             {
-                _destinationLists.Remove(lostToken);
+                _destinationLists.Remove(expiredAppId);
             }
         }
 
@@ -130,9 +130,9 @@ namespace Plugins.CustomTitle
         {
             if (file != null)
             {
-                var lastWriteTime = new FileInfo(file);
+                var fileInfo = new FileInfo(file);
 
-                var recentFile = RecentFileInfo.Create(file, lastWriteTime.LastWriteTimeUtc);
+                var recentFile = RecentFileInfo.Create(file, fileInfo.LastWriteTimeUtc);
                 return new[] { recentFile };
             }
 
@@ -336,18 +336,14 @@ namespace Plugins.CustomTitle
 
         public void Dispose()
         {
-            var disposable = appSettingsChangesSubscription;
-            if (disposable != null)
-            {
-                disposable.Dispose();
-            }
+            appSettingsChangesSubscription?.Dispose();
             _titleResolver.Dispose();
         }
     }
 
     public class RecentFileCache
     {
-        private RecentFileCache.TrackedDocumentCache _cache;
+        private TrackedDocumentCache _cache;
         public int _retryCount;
 
         public void Cache(ApplicationInfo applicationInfo, DocumentInfo documentInfo)
@@ -359,8 +355,7 @@ namespace Plugins.CustomTitle
 
         public DocumentInfo GetOrClearFromCache(ApplicationInfo applicationInfo)
         {
-            var cached = _cache;
-            if (cached != null)
+            if (_cache != null)
             {
                 if (_cache.MatchesApplication(applicationInfo))
                 {
