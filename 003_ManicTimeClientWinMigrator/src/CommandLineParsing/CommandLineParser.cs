@@ -17,14 +17,14 @@ namespace ManicTime.Client.Win.Migrator.CommandLineParsing
 
             for (var i = 1; i < args.Length; i += 1)
             {
-                var cp = commandLineParameters.FirstOrDefault(nj => nj.Name.Equals(args[i], StringComparison.InvariantCultureIgnoreCase));
+                var parameter = commandLineParameters.FirstOrDefault(p => p.Name.Equals(args[i], StringComparison.InvariantCultureIgnoreCase));
 
-                if (cp == null)
+                if (parameter == null)
                     continue;
 
                 string value = null;
 
-                if (cp.HasValue)
+                if (parameter.HasValue)
                 {
                     i += 1;
                     if (args.Length > i)
@@ -36,8 +36,8 @@ namespace ManicTime.Client.Win.Migrator.CommandLineParsing
                 if (value == null)
                     continue;
 
-                if (!parameters.ContainsKey(cp.Name.ToLower()))
-                    parameters[cp.Name.ToLower()] = value;
+                if (!parameters.ContainsKey(parameter.Name.ToLower()))
+                    parameters[parameter.Name.ToLower()] = value;
             }
 
             return new CommandLineParserResult(command, parameters);
