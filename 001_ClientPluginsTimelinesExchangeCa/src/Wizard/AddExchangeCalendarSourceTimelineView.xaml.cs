@@ -11,7 +11,6 @@ using Finkit.ManicTime.Client.Main.Views;
 #pragma warning disable SA1300 // Element must begin with upper-case letter
 #pragma warning disable SA1307 // Accessible fields must begin with upper-case letter
 #pragma warning disable SA1308
-#pragma warning disable SA1300
 
 namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 {

@@ -109,15 +109,15 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 			}
 		}
 
-		public AddExchangeCalendarSourceTimelineViewModel(ITimelineFactory timelineFactory, ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365Authentication authentication, Office365CalendarService office365CalenderService, IPE iIpe, GlobalAppSettings globalAppSettings)
+		public AddExchangeCalendarSourceTimelineViewModel(ITimelineFactory timelineFactory, ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365Authentication authentication, Office365CalendarService office365CalendarService, IPE ipe, GlobalAppSettings globalAppSettings)
 		{
 			this._timelineFactory = timelineFactory;
 			this._timelineEntityFactory = timelineEntityFactory;
 			this._credentials = credentials;
 			this._authentication = authentication;
 
-			_calendarService = office365CalenderService;
-			_ipe = iIpe;
+			_calendarService = office365CalendarService;
+			_ipe = ipe;
 			_globalAppSettings = globalAppSettings;
 
 			Name = Translation.Current["LC_ClientPlugins_Timelines_ExchangeCalendar_ADD_EXCHANGECALENDAR_TITLE"];
