@@ -128,7 +128,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
         {
             base.OnViewLoaded(isReloaded);
 
-            var allOutlookCalendars = OutlookCalendarImporter.GetAllCalendarFolders().Select(y => new OutlookCalendarModelItem { OutlookCalendarFolder = y }).ToList();
+            var allOutlookCalendars = OutlookCalendarImporter.GetAllCalendarFolders().Select(folder => new OutlookCalendarModelItem { OutlookCalendarFolder = folder }).ToList();
 
             OutlookCalendars = allOutlookCalendars;
 
@@ -244,9 +244,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
             return false;
         }
 
-        private OutlookCalendar GetOutlookCalendar(OutlookCalendarModelItem outlookCalendarFolder)
+        private OutlookCalendar GetOutlookCalendar(OutlookCalendarModelItem outlookCalendarModelItem)
         {
-            return new OutlookCalendar { Name = outlookCalendarFolder.OutlookCalendarFolder.Name, OutlookCalendarId = outlookCalendarFolder.OutlookCalendarFolder.Id, Color = GetColorAsInt(outlookCalendarFolder.OutlookCalendarFolder.Id) };
+            return new OutlookCalendar { Name = outlookCalendarModelItem.OutlookCalendarFolder.Name, OutlookCalendarId = outlookCalendarModelItem.OutlookCalendarFolder.Id, Color = GetColorAsInt(outlookCalendarModelItem.OutlookCalendarFolder.Id) };
         }
     }
 }
